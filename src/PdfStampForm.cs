@@ -299,7 +299,9 @@ namespace GreenToolbox {
             // Only the first successful output is selected in Explorer; it stays null when every
             // file fails.
             string firstOut = null;
-            foreach (string src in files) {
+            // The batch runs over its own copy: DoEvents lets a new pick or drop replace files.
+            string[] batch = files.ToArray();
+            foreach (string src in batch) {
                 try {
                     // The free name is looked up just before each file is written. That way
                     // outputs from earlier files in the same batch are already on disk and get
@@ -316,7 +318,7 @@ namespace GreenToolbox {
                 Application.DoEvents();                      // 让进度条先动，窗口不假死
             }
             btnGo.Enabled = true;
-            if (fail.Length > 0) lblStatus.Text = "完成 " + ok + "/" + files.Count + "。失败：" + fail.ToString();
+            if (fail.Length > 0) lblStatus.Text = "完成 " + ok + "/" + batch.Length + "。失败：" + fail.ToString();
             else lblStatus.Text = "全部完成：" + ok + " 个文件，结果在同目录。";
             if (ok > 0) {
                 if (MessageBox.Show("处理完成，要打开输出文件夹看一眼吗？", "完成",
@@ -472,7 +474,7 @@ namespace GreenToolbox {
                 // The angle is negated because XGraphics has y pointing down. A positive angle
                 // here would turn clockwise, so 45 makes the text rise left to right.
                 g.RotateTransform(-angle);
-                g.DrawString(text, f, br, -sz.Width / 2, -sz.Height / 2, XStringFormats.Default);
+                g.DrawString(text, f, br, -sz.Width / 2, -sz.Height / 2, XStringFormats.TopLeft);
             } finally {
                 // Restoring in finally keeps the translate and rotate from leaking into later
                 // draws. Without it, the page number drawn after the watermark would come out

@@ -131,11 +131,17 @@ public class PdfStampFormTests : IDisposable {
     public void BatchReportsFailedFileAndGoesOn() {
         string bad = Path.Combine(dir, "bad.pdf");
         File.WriteAllText(bad, "not a pdf");
+        string next = MakePdf("next.pdf", 1);
         form.Drop(bad, MakePdf("good.pdf", 1));
+        // A new drop while the batch runs reaches the form through its DoEvents; the batch keeps
+        // its own files and the new choice waits for the next run.
+        form.BeginInvoke((Action)(() => form.Drop(next)));
         Go(DialogResult.No);
         Assert.StartsWith("完成 1/2。失败：bad.pdf：", Status);
         Assert.False(File.Exists(Path.Combine(dir, "bad_已标注.pdf")));
         Assert.True(File.Exists(Path.Combine(dir, "good_已标注.pdf")));
+        Assert.StartsWith(next, Box);
+        Assert.True(Find<Button>(form, b => b.Text == "开始处理").Enabled);
     }
 
     [Fact]
